@@ -1,0 +1,350 @@
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
+using System.Text.Json;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace SolnoRo.Svc;
+
+/// <summary>
+/// Named-pipe listener. Protocol: client writes one UTF-8 JSON line, service
+/// writes one JSON reply line; one request/reply per connection.
+/// ACL: SYSTEM + Administrators full, authenticated users R/W, Network denied.
+/// </summary>
+public sealed class PipeServer : BackgroundService
+{
+    public const string PipeName = "SolnoRo.Pipe";
+    private const int MaxRequestBytes = 4 * 1024 * 1024;
+
+    private readonly ILogger<PipeServer> _log;
+    private readonly CoreProcess _xray;
+    private readonly string _runDir;
+
+    public PipeServer(ILogger<PipeServer> log)
+    {
+        _log = log;
+        var coreDir = Path.Combine(AppContext.BaseDirectory, "core");
+        _runDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            "SolnoRo", "run");
+        _xray = new CoreProcess("xray", Path.Combine(coreDir, "xray.exe"), coreDir);
+    }
+
+    protected override async Task ExecuteAsync(CancellationToken ct)
+    {
+        PrepareRunDir();
+        _log.LogInformation("SolnoRo service started, pipe {Pipe}", PipeName);
+        while (!ct.IsCancellationRequested)
+        {
+            NamedPipeServerStream? pipe = null;
+            try
+            {
+                pipe = NamedPipeServerStreamAcl.Create(
+                    PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
+                    inBufferSize: 0, outBufferSize: 0, pipeSecurity: PipeAcl());
+                await pipe.WaitForConnectionAsync(ct);
+                // HandleClientAsync owns the pipe from here (disposes it on exit);
+                // don't await so we can accept the next client immediately.
+                var client = pipe;
+                pipe = null;
+                _ = HandleClientAsync(client, ct);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                _log.LogError(ex, "Pipe accept error");
+                pipe?.Dispose();
+                await Task.Delay(1000, ct);
+            }
+        }
+        _xray.Stop();
+    }
+
+    private static PipeSecurity PipeAcl()
+    {
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(
+            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(
+            new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(
+            new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+            PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(
+            new SecurityIdentifier(WellKnownSidType.NetworkSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Deny));
+        return security;
+    }
+
+    private void PrepareRunDir()
+    {
+        var dir = Directory.CreateDirectory(_runDir);
+        var sec = new DirectorySecurity();
+        sec.SetAccessRuleProtection(true, false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+        {
+            sec.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null),
+                FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                PropagationFlags.None, AccessControlType.Allow));
+        }
+        dir.SetAccessControl(sec);
+    }
+
+    private async Task HandleClientAsync(NamedPipeServerStream pipe, CancellationToken ct)
+    {
+        try
+        {
+            await using var _ = pipe;
+            using var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 64 * 1024, leaveOpen: true);
+            await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), 64 * 1024, leaveOpen: true)
+                { AutoFlush = true };
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromSeconds(30));
+            var line = await reader.ReadLineAsync(timeout.Token);
+            if (line == null) return;
+            if (line.Length > MaxRequestBytes)
+            {
+                await writer.WriteLineAsync(Error("request too large"));
+                return;
+            }
+            await writer.WriteLineAsync(Process(line));
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Client handler error");
+        }
+    }
+
+    private string Process(string json)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            var root = doc.RootElement;
+            var action = root.GetProperty("action").GetString() ?? "";
+            switch (action)
+            {
+                case "ping":
+                    return Ok(new { version = typeof(PipeServer).Assembly.GetName().Version?.ToString() });
+                case "start":
+                    return Start(root);
+                case "stop":
+                    return Stop();
+                case "status":
+                    return Status();
+                case "log":
+                    return Ok(new { lines = _xray.Tail() });
+                default:
+                    return Error("unknown action " + action);
+            }
+        }
+        catch (Exception ex)
+        {
+            return Error(ex.Message);
+        }
+    }
+
+    private string Start(JsonElement root)
+    {
+        var config = root.GetProperty("config").GetString() ?? "";
+        using (JsonDocument.Parse(config)) { } // validate
+        var path = Path.Combine(_runDir, "xray.json");
+        File.WriteAllText(path, config, new UTF8Encoding(false));
+        _xray.Start(path);
+        _log.LogInformation("Started xray pid {Pid}", _xray.Pid);
+        return Ok(new { pid = _xray.Pid });
+    }
+
+    private string Stop()
+    {
+        _xray.Stop();
+        return Ok(null);
+    }
+
+    private string Status()
+        => Ok(new { running = _xray.Running, pid = _xray.Pid, exitCode = _xray.ExitCode });
+
+    private static string Ok(object? data)
+        => JsonSerializer.Serialize(new { ok = true, data });
+    private static string Error(string msg)
+        => JsonSerializer.Serialize(new { ok = false, error = msg });
+}
+
+/// <summary>
+/// One core process instance: keeps a ring buffer of its output and kills it
+/// with its entire process tree.
+/// </summary>
+internal sealed class CoreProcess
+{
+    private readonly string _exePath;
+    private readonly string _workDir;
+    private readonly object _lock = new();
+    private readonly LinkedList<string> _tail = new();
+    private System.Diagnostics.Process? _proc;
+
+    public string Name { get; }
+    public int? Pid { get; private set; }
+    public int? ExitCode { get; private set; }
+
+    public bool Running
+    {
+        get
+        {
+            lock (_lock)
+            {
+                try { return _proc is { HasExited: false }; }
+                catch { return false; }
+            }
+        }
+    }
+
+    public CoreProcess(string name, string exePath, string workDir)
+    {
+        Name = name;
+        _exePath = exePath;
+        _workDir = workDir;
+    }
+
+    public void Start(string configPath)
+    {
+        if (!File.Exists(_exePath)) throw new FileNotFoundException(Path.GetFileName(_exePath) + " not found");
+        Stop();
+        KillStrays();
+        var cfg = File.ReadAllText(configPath);
+        var adapter = TunNameInConfig(cfg);
+        if (adapter != null) WaitAdapterGone(adapter, TimeSpan.FromSeconds(10));
+        lock (_lock)
+        {
+            _tail.Clear();
+            var psi = new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = _exePath,
+                Arguments = "run -c \"" + configPath + "\"",
+                WorkingDirectory = _workDir,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8,
+                StandardErrorEncoding = Encoding.UTF8,
+            };
+            psi.Environment["XRAY_LOCATION_ASSET"] = _workDir;
+            var p = new System.Diagnostics.Process { StartInfo = psi, EnableRaisingEvents = true };
+            p.OutputDataReceived += (_, e) => Append(e.Data);
+            p.ErrorDataReceived += (_, e) => Append(e.Data);
+            p.Exited += (_, _2) => { try { ExitCode = p.ExitCode; } catch { } };
+            p.Start();
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            _proc = p;
+            Pid = p.Id;
+            ExitCode = null;
+        }
+    }
+
+    public void Stop()
+    {
+        System.Diagnostics.Process? p;
+        lock (_lock)
+        {
+            p = _proc;
+            _proc = null;
+        }
+        if (p == null) return;
+        try
+        {
+            if (!p.HasExited)
+            {
+                p.Kill(entireProcessTree: true);
+                p.WaitForExit(5000);
+            }
+        }
+        catch { }
+        p.Dispose();
+    }
+
+    private static string? TunNameInConfig(string configJson)
+    {
+        try
+        {
+            var node = System.Text.Json.Nodes.JsonNode.Parse(configJson);
+            if (node?["inbounds"] is not System.Text.Json.Nodes.JsonArray inbounds) return null;
+            foreach (var inbound in inbounds)
+            {
+                if ((string?)inbound?["protocol"] == "tun")
+                    return (string?)inbound?["settings"]?["name"];
+            }
+        }
+        catch { }
+        return null;
+    }
+
+    /// <summary>Kill orphaned instances of the core executable left from a previous run.</summary>
+    private void KillStrays()
+    {
+        System.Diagnostics.Process[] all;
+        try
+        {
+            all = System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension(_exePath));
+        }
+        catch
+        {
+            return;
+        }
+        foreach (var p in all)
+        {
+            try
+            {
+                if (string.Equals(p.MainModule?.FileName, _exePath, StringComparison.OrdinalIgnoreCase))
+                {
+                    p.Kill(entireProcessTree: true);
+                    p.WaitForExit(5000);
+                }
+            }
+            catch { }
+            finally { p.Dispose(); }
+        }
+    }
+
+    /// <summary>
+    /// Wait until the tun adapter from the previous run is gone, or the timeout passes.
+    /// </summary>
+    private static void WaitAdapterGone(string adapter, TimeSpan timeout)
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        while (DateTime.UtcNow < deadline)
+        {
+            try
+            {
+                var gone = !System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                    .Any(n => string.Equals(n.Name, adapter, StringComparison.OrdinalIgnoreCase));
+                if (gone) return;
+            }
+            catch { return; }
+            Thread.Sleep(250);
+        }
+    }
+
+    private void Append(string? line)
+    {
+        if (line == null) return;
+        lock (_lock)
+        {
+            _tail.AddLast(line);
+            while (_tail.Count > 300) _tail.RemoveFirst();
+        }
+    }
+
+    public string[] Tail()
+    {
+        lock (_lock) return _tail.ToArray();
+    }
+}
