@@ -438,7 +438,7 @@ public sealed class VpnEngine : IAsyncDisposable
             IReadOnlyList<string> lines;
             try { lines = await _host.GetLogAsync(ct).ConfigureAwait(false); }
             catch (Exception) when (!ct.IsCancellationRequested) { lines = []; }
-            if (TunAdapter.Evaluate(lines) == TunVerdict.Pass) return null;
+            if (TunAdapter.Evaluate(lines) == TunAdapter.Readiness.Ready) return null;
             if (DateTime.UtcNow >= until) return "tun adapter not created";
             await Task.Delay(TunPoll, ct).ConfigureAwait(false);
         }

@@ -206,7 +206,7 @@ public sealed class ServerCatalog
                 items.Add(new ServerItem
                 {
                     Id = (bypass ? "spec:" : "loc:") + key2,
-                    Kind = bypass ? ServerKind.Specialized : ServerKind.Location,
+                    Kind = bypass ? ServerKind.Special : ServerKind.Location,
                     CountryCode = r.CountryCode,
                     Name = r.Name,
                     NameEn = Translate(r.Name),

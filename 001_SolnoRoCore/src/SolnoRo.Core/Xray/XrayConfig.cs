@@ -22,7 +22,7 @@ public sealed record DirectRouting(RoutingMode Mode, string? RegionCode)
     /// <summary>Whether a direct-routing choice applies to servers of <paramref name="kind"/>.</summary>
     /// <returns><c>true</c> for LAN and location servers, <c>false</c> otherwise.</returns>
     public static bool AppliesTo(Subscription.ServerKind kind) =>
-        kind == Subscription.ServerKind.Lan || kind == Subscription.ServerKind.Location;
+        kind == Subscription.ServerKind.Auto || kind == Subscription.ServerKind.Location;
 
     /// <summary>Private address ranges a direct rule may keep.</summary>
     private static readonly HashSet<string> PrivateIps = new(StringComparer.OrdinalIgnoreCase)

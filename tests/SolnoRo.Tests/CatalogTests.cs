@@ -1,0 +1,48 @@
+using SolnoRo.Core.Subscription;
+
+namespace SolnoRo.Tests;
+
+public class CatalogTests
+{
+    [Fact]
+    public void Parse_builds_rows_by_kind_and_merges_variants_per_country()
+    {
+        var catalog = ServerCatalog.Parse(Subs.Json(
+            Subs.Vless("Auto", "198.51.100.1", 443, balancer: true),
+            Subs.Vless($"{Subs.De} Германия · Vision", "198.51.100.2", 443),
+            Subs.Vless($"{Subs.De} Германия · gRPC", "198.51.100.3", 443, "grpc"),
+            Subs.Vless($"{Subs.Fi} Финляндия · XHTTP", "198.51.100.4", 443, "xhttp"),
+            Subs.Vless($"{Subs.Ru} Россия (RU-сервисы, Госуслуги)", "198.51.100.5", 443),
+            Subs.Vless($"{Subs.Ru} [LTE] Москва (обход) 1 способ", "198.51.100.6", 443),
+            Subs.Vless($"{Subs.Nl} Нидерланды · dead", "0.0.0.0", 443)));
+
+        Assert.Equal(["auto", "loc:de|Германия", "loc:fi|Финляндия", "spec:ru|Россия (RU-сервисы, Госуслуги)", $"lte:{Subs.Ru} [LTE] Москва (обход) 1 способ"],
+            catalog.Items.Select(i => i.Id));
+        Assert.Equal([ServerKind.Auto, ServerKind.Location, ServerKind.Location, ServerKind.Special, ServerKind.Lte],
+            catalog.Items.Select(i => i.Kind));
+        var de = catalog.Find("loc:de|Германия")!;
+        Assert.Equal([VpnProtocol.Vision, VpnProtocol.Grpc], de.Variants.Select(v => v.Protocol));
+        Assert.Equal("Vision", de.ProtocolLabels);
+        Assert.Equal("Germany", de.NameEn);
+        Assert.Equal(1, catalog.Items[^1].LteMethod);
+        Assert.Empty(catalog.Notices);
+    }
+
+    [Fact]
+    public void Parse_of_only_dead_entries_gives_their_remarks_as_notices()
+    {
+        var catalog = ServerCatalog.Parse(Subs.Json(
+            Subs.Vless("Подписка истекла", "0.0.0.0", 1),
+            Subs.Vless("Продлите в приложении", "0.0.0.0", 1)));
+
+        Assert.True(catalog.IsEmpty);
+        Assert.Equal(["Подписка истекла", "Продлите в приложении"], catalog.Notices);
+    }
+
+    [Fact]
+    public void Parse_rejects_what_is_not_an_xray_json_array()
+    {
+        Assert.Throws<FormatException>(() => ServerCatalog.Parse("vless://abc@host:443#remark"));
+        Assert.Throws<FormatException>(() => ServerCatalog.Parse("{}"));
+    }
+}
