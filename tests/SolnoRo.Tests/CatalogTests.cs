@@ -1,3 +1,4 @@
+using OrrisServer;
 using SolnoRo.Core.Subscription;
 
 namespace SolnoRo.Tests;
@@ -8,13 +9,13 @@ public class CatalogTests
     public void Parse_builds_rows_by_kind_and_merges_variants_per_country()
     {
         var catalog = ServerCatalog.Parse(Subs.Json(
-            Subs.Vless("Auto", "198.51.100.1", 443, balancer: true),
-            Subs.Vless($"{Subs.De} Германия · Vision", "198.51.100.2", 443),
-            Subs.Vless($"{Subs.De} Германия · gRPC", "198.51.100.3", 443, "grpc"),
-            Subs.Vless($"{Subs.Fi} Финляндия · XHTTP", "198.51.100.4", 443, "xhttp"),
-            Subs.Vless($"{Subs.Ru} Россия (RU-сервисы, Госуслуги)", "198.51.100.5", 443),
-            Subs.Vless($"{Subs.Ru} [LTE] Москва (обход) 1 способ", "198.51.100.6", 443),
-            Subs.Vless($"{Subs.Nl} Нидерланды · dead", "0.0.0.0", 443)));
+            new ServerDef("Auto", "198.51.100.1", 443, Balancer: true),
+            new ServerDef($"{Subs.De} Германия · Vision", "198.51.100.2", 443),
+            new ServerDef($"{Subs.De} Германия · gRPC", "198.51.100.3", 443, "grpc"),
+            new ServerDef($"{Subs.Fi} Финляндия · XHTTP", "198.51.100.4", 443, "xhttp"),
+            new ServerDef($"{Subs.Ru} Россия (RU-сервисы, Госуслуги)", "198.51.100.5", 443),
+            new ServerDef($"{Subs.Ru} [LTE] Москва (обход) 1 способ", "198.51.100.6", 443),
+            new ServerDef($"{Subs.Nl} Нидерланды · dead", "0.0.0.0", 443)));
 
         Assert.Equal(["auto", "loc:de|Германия", "loc:fi|Финляндия", "spec:ru|Россия (RU-сервисы, Госуслуги)", $"lte:{Subs.Ru} [LTE] Москва (обход) 1 способ"],
             catalog.Items.Select(i => i.Id));
@@ -32,8 +33,8 @@ public class CatalogTests
     public void Parse_of_only_dead_entries_gives_their_remarks_as_notices()
     {
         var catalog = ServerCatalog.Parse(Subs.Json(
-            Subs.Vless("Подписка истекла", "0.0.0.0", 1),
-            Subs.Vless("Продлите в приложении", "0.0.0.0", 1)));
+            new ServerDef("Подписка истекла", "0.0.0.0", 1),
+            new ServerDef("Продлите в приложении", "0.0.0.0", 1)));
 
         Assert.True(catalog.IsEmpty);
         Assert.Equal(["Подписка истекла", "Продлите в приложении"], catalog.Notices);

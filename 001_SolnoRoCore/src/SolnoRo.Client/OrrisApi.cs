@@ -121,44 +121,44 @@ public sealed class OrrisApi : ISessionApi
 
     // ===== Профиль =====
 
-    public Task<ProfileResult> GetProfileAsync(CancellationToken ct) =>
+    public Task<ProfileResult> GetProfileAsync(CancellationToken ct = default) =>
         GetAsync<ProfileResult>("user/profile", ct);
 
-    public Task<SubscriptionResult> GetSubscriptionAsync(CancellationToken ct) =>
+    public Task<SubscriptionResult> GetSubscriptionAsync(CancellationToken ct = default) =>
         GetAsync<SubscriptionResult>("user/subscription", ct);
 
-    public Task<ApiResult> EnsureKeyAsync(CancellationToken ct) =>
+    public Task<ApiResult> EnsureKeyAsync(CancellationToken ct = default) =>
         PostAsync<ApiResult>("user/generate-key", new
         {
             hwid = _device.Hwid,
             platform = "windows",
         }, ct);
 
-    public Task<DevicesResult> GetDevicesAsync(CancellationToken ct) =>
+    public Task<DevicesResult> GetDevicesAsync(CancellationToken ct = default) =>
         GetAsync<DevicesResult>("user/devices", ct);
 
-    public Task<DevicesResult> DeleteDeviceAsync(string hwid, CancellationToken ct) =>
+    public Task<DevicesResult> DeleteDeviceAsync(string hwid, CancellationToken ct = default) =>
         SendAsync<DevicesResult>(HttpMethod.Delete, "user/devices/" + Uri.EscapeDataString(hwid),
             null, ct, Auth.Session);
 
     public Task<PromoResult> RedeemPromoAsync(string code, CancellationToken ct) =>
         PostAsync<PromoResult>("promo/redeem", new { code }, ct);
 
-    public Task<AppConfigResult> GetAppConfigAsync(CancellationToken ct) =>
+    public Task<AppConfigResult> GetAppConfigAsync(CancellationToken ct = default) =>
         GetAsync<AppConfigResult>("app-config?platform=windows", ct);
 
     public Task<VersionResult> CheckVersionAsync(string lang, CancellationToken ct) =>
         GetAsync<VersionResult>($"version/check?version={Uri.EscapeDataString(DeviceIdentity.AppVersion)}" +
             $"&build={Uri.EscapeDataString(DeviceIdentity.AppBuild)}&platform=windows&lang={lang}", ct);
 
-    public Task<WhoAmIResult> WhoAmIAsync(string networkType, CancellationToken ct) =>
+    public Task<WhoAmIResult> WhoAmIAsync(string networkType, CancellationToken ct = default) =>
         GetAsync<WhoAmIResult>("user/network/whoami?network_type=" + Uri.EscapeDataString(networkType), ct);
 
     /// <summary>
     /// Тарифы: с токеном — персональные.
     /// Без токена или при отказе сервера (не сетевом сбое) — публичный каталог без авторизации.
     /// </summary>
-    public async Task<PlansResult> GetPlansAsync(CancellationToken ct)
+    public async Task<PlansResult> GetPlansAsync(CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(_token()))
             return await SendAsync<PlansResult>(HttpMethod.Get, "payments/plans", null, ct,
@@ -172,10 +172,10 @@ public sealed class OrrisApi : ISessionApi
             Auth.None).ConfigureAwait(false);
     }
 
-    public Task<OrderResult> CreateOrderAsync(string planId, string currency, CancellationToken ct) =>
+    public Task<OrderResult> CreateOrderAsync(string planId, string currency, CancellationToken ct = default) =>
         PostAsync<OrderResult>("payments/create-order", new { planId, currency }, ct);
 
-    public Task<SupportMessagesResult> GetSupportMessagesAsync(CancellationToken ct) =>
+    public Task<SupportMessagesResult> GetSupportMessagesAsync(CancellationToken ct = default) =>
         GetAsync<SupportMessagesResult>("user/support/messages", ct);
 
     public Task<SupportSendResult> SendSupportMessageAsync(string content, CancellationToken ct, long? replyTo = null) =>

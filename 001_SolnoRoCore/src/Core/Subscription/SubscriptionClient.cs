@@ -49,7 +49,7 @@ public sealed class SubscriptionClient
         return list;
     }
 
-    public async Task<SubscriptionSnapshot> FetchAsync(string subscriptionUrl, CancellationToken ct)
+    public async Task<SubscriptionSnapshot> FetchAsync(string subscriptionUrl, CancellationToken ct = default)
     {
         Exception? lastError = null;
         foreach (string url in CandidateUrls(subscriptionUrl))

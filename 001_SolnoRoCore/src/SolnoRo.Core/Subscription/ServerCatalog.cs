@@ -161,7 +161,7 @@ public sealed class ServerCatalog
                 items.Add(new ServerItem
                 {
                     Id = key,
-                    Kind = lte ? ServerKind.Lte : ServerKind.Auto,
+                    Kind = lte ? ServerKind.AutoLte : ServerKind.Auto,
                     // "способ N" is a transport method number; the balancer has none and says as
                     // much in its own name.
                     Name = lte ? "Auto LTE" : "Auto",

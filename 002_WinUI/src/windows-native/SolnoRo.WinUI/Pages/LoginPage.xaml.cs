@@ -66,8 +66,8 @@ public sealed partial class LoginPage : Page
             Show(MainPanel);
             var text = result.Error switch
             {
-                GoogleSignInError.Expired => L.LoginExpired,
-                GoogleSignInError.AuthError => L.GoogleDenied,
+                GoogleSignInError.TimedOut => L.LoginExpired,
+                GoogleSignInError.Denied => L.GoogleDenied,
                 GoogleSignInError.BrowserFailed => L.BrowserOpenFailed,
                 _ => L.GoogleFailed,
             };
