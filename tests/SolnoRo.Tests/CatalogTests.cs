@@ -46,4 +46,43 @@ public class CatalogTests
         Assert.Throws<FormatException>(() => ServerCatalog.Parse("vless://abc@host:443#remark"));
         Assert.Throws<FormatException>(() => ServerCatalog.Parse("{}"));
     }
+
+    [Fact]
+    public void Auto_lte_balancer_becomes_the_AutoLte_row()
+    {
+        var catalog = ServerCatalog.Parse(Subs.Json(
+            new ServerDef("Auto", "198.51.100.1", 443, Balancer: true),
+            new ServerDef("Auto LTE", "198.51.100.7", 443, Balancer: true)));
+
+        Assert.Equal(ServerKind.AutoLte, catalog.Find("auto-lte")!.Kind);
+        Assert.Equal(VpnProtocol.Auto, catalog.Find("auto-lte")!.Variants[0].Protocol);
+        Assert.Single(catalog.OfKind(ServerKind.Auto));
+    }
+
+    [Fact]
+    public void Grouping_by_country_and_search()
+    {
+        var catalog = ServerCatalog.Parse(Subs.Json(
+            new ServerDef($"{Subs.De} Франкфурт · Vision", "198.51.100.2", 443),
+            new ServerDef($"{Subs.Fi} Хельсинки · Vision", "198.51.100.3", 443),
+            new ServerDef($"{Subs.De} Нюрнберг · Vision", "198.51.100.4", 443),
+            new ServerDef($"{Subs.Ru} [LTE] Москва (обход) 3 способ", "198.51.100.6", 443),
+            new ServerDef($"{Subs.Ru} [LTE] Казань (обход) 1 способ", "198.51.100.8", 443)));
+
+        var groups = LocationGrouping.ByCountry(catalog.OfKind(ServerKind.Location));
+        Assert.Equal(["loc:de", "loc:fi"], groups.Select(g => g.Key));
+        Assert.Equal(["Франкфурт", "Нюрнберг"], groups[0].Cities);
+
+        var byCountry = LocationGrouping.Search(groups, "germany");
+        Assert.Equal(["de"], byCountry.Cities.Select(g => g.Code));
+        Assert.Empty(byCountry.Servers);
+        var byCity = LocationGrouping.Search(groups, "helsinki");
+        Assert.Empty(byCity.Cities);
+        Assert.Equal(["Хельсинки"], byCity.Servers.Select(i => i.Name));
+        Assert.Equal(groups, LocationGrouping.Search(groups, "  ").Cities);
+
+        var lte = LocationGrouping.LteByCountry(catalog.Items);
+        Assert.Equal([1, 3], lte.Single().Items.Select(i => i.LteMethod));
+        Assert.True(LocationGrouping.ItemMatches(lte.Single().Items[1], "способ 3"));
+    }
 }
