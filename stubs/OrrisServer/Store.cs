@@ -97,7 +97,7 @@ public sealed record ServerDef(string Remark, string Host, int Port, string Netw
                 new JsonObject { ["tag"] = "direct", ["protocol"] = "freedom" }),
             ["routing"] = new JsonObject
             {
-                ["rules"] = new JsonArray(new JsonObject { ["type"] = "field", ["ip"] = new JsonArray("geoip:private"), ["outboundTag"] = "direct" }),
+                ["rules"] = new JsonArray(new JsonObject { ["type"] = "field", ["ip"] = new JsonArray("10.0.0.0/8", "172.16.0.0/12", "192.168.0.0/16"), ["outboundTag"] = "direct" }),
             },
         };
         if (Balancer)
