@@ -64,7 +64,7 @@ public sealed partial class LocationsPage : Page
                 break;
             case nameof(AppState.Vpn):
                 // Автовыбор показывает в подписи сервер, к которому подключились
-                foreach (var row in _rows.Values.Where(r => r.Group == null && r.Item!.Kind == ServerKind.Automatic))
+                foreach (var row in _rows.Values.Where(r => r.Group == null && r.Item!.Kind == ServerKind.Auto))
                     row.Subtitle = Subtitle(row.Item!);
                 break;
         }
@@ -125,28 +125,28 @@ public sealed partial class LocationsPage : Page
         {
             var (countries, loose) = LocationGrouping.Search(_countries, query);
             var (lteCountries, lteLoose) = LocationGrouping.Search(_lteCountries, query);
-            sections.Add((L.SectionAuto, "", catalog.OfKind(ServerKind.Automatic).Where(i => Match(i, query)).Cast<object>().ToList(), false));
+            sections.Add((L.SectionAuto, "", catalog.OfKind(ServerKind.Auto).Where(i => Match(i, query)).Cast<object>().ToList(), false));
             sections.Add((L.SectionLocations, "", countries.Cast<object>().Concat(loose).ToList(), false));
 
             // Крым — в конец раздела LTE
             var crimea = LocationGrouping.Crimea(catalog.Items);
-            var lte = catalog.OfKind(ServerKind.LteAuto).Where(i => Match(i, query)).Cast<object>()
+            var lte = catalog.OfKind(ServerKind.AutoLte).Where(i => Match(i, query)).Cast<object>()
                 .Concat(lteCountries).Concat(lteLoose).ToList();
             if (crimea is { } c && Match(c, query)) lte.Add(c);
             sections.Add((L.SectionLte, "", lte, false));
-            sections.Add((L.SectionSpecial, "", catalog.OfKind(ServerKind.Legacy).Where(i => Match(i, query)).Cast<object>().ToList(), false));
+            sections.Add((L.SectionSpecial, "", catalog.OfKind(ServerKind.Special).Where(i => Match(i, query)).Cast<object>().ToList(), false));
         }
         else
         {
-            sections.Add((L.SectionAuto, "", catalog.OfKind(ServerKind.Automatic).Cast<object>().ToList(), false));
+            sections.Add((L.SectionAuto, "", catalog.OfKind(ServerKind.Auto).Cast<object>().ToList(), false));
             sections.Add((L.SectionCountries, "", _countries.Cast<object>().ToList(), true));
             var crimea = LocationGrouping.Crimea(catalog.Items);
-            var lte = catalog.OfKind(ServerKind.LteAuto).Cast<object>().ToList();
+            var lte = catalog.OfKind(ServerKind.AutoLte).Cast<object>().ToList();
             if (crimea != null && State.Settings.IsCrimea) lte.Add(crimea);
             lte.AddRange(_lteCountries);
             if (crimea != null && !State.Settings.IsCrimea) lte.Add(crimea);
             sections.Add((L.SectionLte, L.SectionLteHint, lte, false));
-            sections.Add((L.SectionSpecial, "", catalog.OfKind(ServerKind.Legacy).Cast<object>().ToList(), false));
+            sections.Add((L.SectionSpecial, "", catalog.OfKind(ServerKind.Special).Cast<object>().ToList(), false));
         }
 
         // Есть хоть один пинг — порядок по пингу можно зафиксировать
@@ -253,7 +253,7 @@ public sealed partial class LocationsPage : Page
     LocationRow RowFor(ServerItem item, bool inCountry)
     {
         var row = Row(item.Id);
-        var special = item.Kind is ServerKind.Automatic or ServerKind.LteAuto;
+        var special = item.Kind is ServerKind.Auto or ServerKind.AutoLte;
 
         row.Item = item;
         row.Group = null;
@@ -288,7 +288,7 @@ public sealed partial class LocationsPage : Page
     {
         // Автовыбор при подключении показывает, куда подключились
         var vpn = State.Vpn;
-        if (item.Kind == ServerKind.Automatic && vpn.Fastest && vpn.Status == Core.Connection.VpnStatus.Connected && vpn.Item is { } via)
+        if (item.Kind == ServerKind.Auto && vpn.Fastest && vpn.Status == Core.Connection.VpnStatus.Connected && vpn.Item is { } via)
             return L.FastestNow(Format.Where(via));
 
         return Format.Subtitle(item);

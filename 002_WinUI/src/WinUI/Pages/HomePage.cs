@@ -64,18 +64,18 @@ public sealed partial class HomePage : Page
                 => $"{L.ViaProtocol(vpn.Variant.ProtocolLabel)} · {L.TunFallbackHint}",
             Core.Connection.VpnStatus.Connected when vpn.Variant is not null
                 => $"{L.ProtectedHint} · {L.ViaProtocol(vpn.Variant.ProtocolLabel)}",
-            Core.Connection.VpnStatus.Connecting or Core.Connection.VpnStatus.Handshake
+            Core.Connection.VpnStatus.Connecting or Core.Connection.VpnStatus.Reconnecting
                 when vpn.Variant is not null => vpn.Variant.ProtocolLabel,
-            Core.Connection.VpnStatus.Error or Core.Connection.VpnStatus.Disconnected => L.TapToConnect,
+            Core.Connection.VpnStatus.Failed or Core.Connection.VpnStatus.Disconnected => L.TapToConnect,
             _ => "",
         };
         PowerButton.SetStatus(vpn.Status);
         PowerButton.ActionText = vpn.Status switch
         {
             Core.Connection.VpnStatus.Connected => L.Disconnect,
-            Core.Connection.VpnStatus.Connecting or Core.Connection.VpnStatus.Handshake => L.Cancel,
+            Core.Connection.VpnStatus.Connecting or Core.Connection.VpnStatus.Reconnecting => L.Cancel,
             Core.Connection.VpnStatus.Disconnecting => L.StatusDisconnecting,
-            Core.Connection.VpnStatus.Error => L.Retry,
+            Core.Connection.VpnStatus.Failed => L.Retry,
             _ => L.Connect,
         };
         PowerButton.IsActionEnabled = vpn.Status != Core.Connection.VpnStatus.Disconnecting;
@@ -83,8 +83,8 @@ public sealed partial class HomePage : Page
         if (connected) _timer.Start(); else _timer.Stop();
         UpdateTimer();
 
-        ErrorBar.IsOpen = vpn.Status == Core.Connection.VpnStatus.Error;
-        ErrorBar.Message = vpn.Status == Core.Connection.VpnStatus.Error
+        ErrorBar.IsOpen = vpn.Status == Core.Connection.VpnStatus.Failed;
+        ErrorBar.Message = vpn.Status == Core.Connection.VpnStatus.Failed
             ? AppState.DescribeError(vpn.Message) : "";
 
         RenderServer();
@@ -127,20 +127,20 @@ public sealed partial class HomePage : Page
         // Already Split — re-open the picker to change the relay.
         if (State.Routing.EffectiveRegion != null) { await PickRegionAsync(); return; }
         var saved = State.SavedRegion;
-        if (saved != null) await State.SetRoutingAsync(RoutingMode.Split, saved);
+        if (saved != null) await State.SetRoutingAsync(RoutingMode.RegionalDirect, saved);
         else await PickRegionAsync();
     }
 
     private async System.Threading.Tasks.Task PickRegionAsync()
     {
         var current = State.Routing.EffectiveRegion;
-        var (_, region) = await RegionPicker.ShowAsync(XamlRoot, current);
-        if (region != null) await State.SetRoutingAsync(RoutingMode.Split, region);
+        var (_, region) = await RegionPicker.ShowAsync(XamlRoot, current, firstRun: false);
+        if (region != null) await State.SetRoutingAsync(RoutingMode.RegionalDirect, region);
     }
 
     private async void OnFullChip(object sender, RoutedEventArgs e)
     {
-        await State.SetRoutingAsync(RoutingMode.Full);
+        await State.SetRoutingAsync(RoutingMode.FullVpn);
     }
 
     private void UpdateTimer()
@@ -162,7 +162,7 @@ public sealed partial class HomePage : Page
     {
         var vpn = State.Vpn;
         var late = vpn.Status is Core.Connection.VpnStatus.Connecting
-            or Core.Connection.VpnStatus.Handshake or Core.Connection.VpnStatus.Connected
+            or Core.Connection.VpnStatus.Reconnecting or Core.Connection.VpnStatus.Connected
             or Core.Connection.VpnStatus.Disconnecting;
         if (vpn.Fastest && late) { RenderFastest(vpn); return; }
 
@@ -174,7 +174,7 @@ public sealed partial class HomePage : Page
             ShowIcon(null, "\uE909");
             return;
         }
-        var hasReality = item.Kind is ServerKind.Reality or ServerKind.HysteriaReality;
+        var hasReality = item.Kind is ServerKind.Auto or ServerKind.AutoLte;
         var sub = Format.Subtitle(item);
         if (hasReality && late && State.AutoSpread > 1) sub = L.AutoSpreadText(State.AutoSpread);
         ServerName.Text = Format.Name(item);
@@ -185,7 +185,7 @@ public sealed partial class HomePage : Page
     private void RenderFastest(Core.Connection.EngineState vpn)
     {
         var pick = vpn.Item;
-        if (pick is null or { Kind: ServerKind.Reality or ServerKind.HysteriaReality })
+        if (pick is null or { Kind: ServerKind.Auto or ServerKind.AutoLte })
         {
             var settled = pick != null && vpn.Status == Core.Connection.VpnStatus.Connected;
             ServerName.Text = settled ? L.FastestVia(Format.Where(pick!)) : L.AutoName;

@@ -88,7 +88,7 @@ public sealed partial class AppState : ObservableObject
 
     private void TrackAutoSpread(EngineState s)
     {
-        if (s.Status == VpnStatus.Connected && s.Variant?.Protocol == VpnProtocol.Tcp && s.SocksPort is { } socks)
+        if (s.Status == VpnStatus.Connected && s.Variant?.Protocol == VpnProtocol.Auto && s.SocksPort is { } socks)
         {
             if (_autoExitCts != null) return;
             var cts = _autoExitCts = new CancellationTokenSource();
@@ -328,14 +328,14 @@ public sealed partial class AppState : ObservableObject
         Settings.Save();
     }
 
-    public bool IsBusy => Vpn.Status is VpnStatus.Connecting or VpnStatus.Testing or VpnStatus.Disconnecting;
+    public bool IsBusy => Vpn.Status is VpnStatus.Connecting or VpnStatus.Reconnecting or VpnStatus.Disconnecting;
 
     /// <summary>Кнопка: при подключении — отмена, подключено — отключение, иначе — подключение.</summary>
     public async Task ToggleAsync()
     {
         switch (Vpn.Status)
         {
-            case VpnStatus.Connecting or VpnStatus.Testing:
+            case VpnStatus.Connecting or VpnStatus.Reconnecting:
                 _connectCts?.Cancel();
                 // Подключение в полёте: ждём отключения движка, чтобы отмена не выглядела зависшей.
                 await Engine.DisconnectAsync();
@@ -369,13 +369,13 @@ public sealed partial class AppState : ObservableObject
             Mode = Settings.Mode,
             Preference = VpnEngine.Normalize(Settings.Protocol),
             Routing = Routing,
-            LteFallback = item.Kind is ServerKind.Fastest or ServerKind.AutoLte
+            LteFallback = item.Kind is ServerKind.Auto or ServerKind.AutoLte
                 ? VpnEngine.AutoLteFallback(Catalog.Items) : Array.Empty<ServerItem>()
         };
         try
         {
             // Вся работа подключения — в фоне, чтобы не замораживать окно.
-            if (item.Kind == ServerKind.Fastest)
+            if (item.Kind == ServerKind.Auto)
             {
                 var rank = FastestRanker(Catalog, options.Preference);
                 var autoLte = Catalog.OfKind(ServerKind.AutoLte).FirstOrDefault();
@@ -482,13 +482,13 @@ public sealed partial class AppState : ObservableObject
         var before = Routing;
         Settings.DirectRegionCode = region?.Code ?? SavedRegion?.Code;
         // Regional без известного региона сводится к Full.
-        Settings.Routing = mode == RoutingMode.Regional && SavedRegion == null
-            ? RoutingMode.Full : mode;
+        Settings.Routing = mode == RoutingMode.RegionalDirect && SavedRegion == null
+            ? RoutingMode.FullVpn : mode;
         Settings.Save();
         OnPropertyChanged(nameof(Routing));
         if (before == Routing || SessionChoice is not { } session) return;
         if (!DirectRouting.AppliesTo((Vpn.Item ?? session).Kind)) return;
-        if (Vpn.Status is not (VpnStatus.Connected or VpnStatus.Testing or VpnStatus.Connecting))
+        if (Vpn.Status is not (VpnStatus.Connected or VpnStatus.Reconnecting or VpnStatus.Connecting))
             return;
         await ConnectAsync(session);
     }

@@ -13,7 +13,7 @@ public static class Format
         {
             ServerKind.Auto => L.AutoName,
             ServerKind.AutoLte => L.AutoLteName,
-            ServerKind.Crimea when item.IsCrimea => L.CrimeaName,
+            ServerKind.Lte when item.IsCrimea => L.CrimeaName,
             _ => L.Ru ? item.Name : item.NameEn,
         };
 
@@ -21,8 +21,8 @@ public static class Format
         item.Kind switch
         {
             ServerKind.Auto or ServerKind.AutoLte => L.AutoHint,
-            ServerKind.Crimea when item.IsCrimea => L.CrimeaHint,
-            ServerKind.Crimea => item.LteMethod is { } m ? L.Method(m) + " · LTE" : item.Note ?? "LTE",
+            ServerKind.Lte when item.IsCrimea => L.CrimeaHint,
+            ServerKind.Lte => item.LteMethod is { } m ? L.Method(m) + " · LTE" : item.Note ?? "LTE",
             _ => item.ProtocolLabels,
         };
 

@@ -27,7 +27,7 @@ public sealed partial class LoginPage : Page
     {
         InitializeComponent();
         // 窗口很窄时表单做等比缩放(总高度不变)而不是开滚动条。
-        ColumnFit.Attach(PageScroll, PageColumn, maxFit: 448);
+        ColumnFit.Attach(PageScroll, PageColumn, maxWidth: 448);
     }
 
     /// <summary>导航参数是错误提示文本 —— 用于显示被打断的操作原因。</summary>

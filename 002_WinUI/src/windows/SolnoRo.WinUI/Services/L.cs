@@ -1,5 +1,5 @@
 using SolnoRo.Core.Subscription;
-using SolnoRo.Core.Vpn;
+using SolnoRo.Core.Connection;
 
 namespace SolnoRo.WinUI.Services;
 

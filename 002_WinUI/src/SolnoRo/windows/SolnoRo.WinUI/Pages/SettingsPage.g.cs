@@ -20,7 +20,7 @@ namespace SolnoRo.WinUI.Pages
         {
             (ProtocolPreference.Auto, () => L.ProtocolAuto),
             (ProtocolPreference.Hysteria2, () => "Hysteria2 (UDP)"),
-            (ProtocolPreference.VlessVision, () => "VLESS Vision (TCP)"),
+            (ProtocolPreference.Vision, () => "VLESS Vision (TCP)"),
             (ProtocolPreference.Grpc, () => "gRPC (VLESS + REALITY, HTTP/2)"),
         };
 
@@ -149,11 +149,11 @@ namespace SolnoRo.WinUI.Pages
                     RegionBox.IsDropDownOpen = true;
                     return;
                 }
-                await State.SetRoutingAsync(RoutingMode.Split, region);
+                await State.SetRoutingAsync(RoutingMode.RegionalDirect, region);
             }
             else
             {
-                await State.SetRoutingAsync(RoutingMode.Full, null);
+                await State.SetRoutingAsync(RoutingMode.FullVpn, null);
             }
         }
 
@@ -166,7 +166,7 @@ namespace SolnoRo.WinUI.Pages
             if (region is null)
                 return;
 
-            var mode = RoutingRadios.SelectedIndex == 0 ? RoutingMode.Split : RoutingMode.Full;
+            var mode = RoutingRadios.SelectedIndex == 0 ? RoutingMode.RegionalDirect : RoutingMode.FullVpn;
             await State.SetRoutingAsync(mode, region);
         }
 
