@@ -1,4 +1,6 @@
 using Microsoft.UI.Xaml.Controls;
+using SolnoRo.Core.Xray;
+using SolnoRo.WinUI.Services;
 
 namespace SolnoRo.WinUI.Pages;
 
@@ -19,7 +21,22 @@ public sealed partial class ShellPage : Page
     {
         InitializeComponent();
         Current = this;
-        Loaded += (_, _) => Navigate("home");
+        Loaded += async (_, _) =>
+        {
+            Navigate("home");
+            await AskRoutingAsync();
+        };
+    }
+
+    /// <summary>Первый запуск: один раз спросить, какие сайты открывать напрямую.</summary>
+    private async Task AskRoutingAsync()
+    {
+        var state = App.Current.State;
+        if (state.RoutingAsked) return;
+        var (shown, region) = await RegionPicker.ShowAsync(XamlRoot, state.SavedRegion, firstRun: true);
+        if (!shown) return;
+        await state.SetRoutingAsync(region is null ? RoutingMode.FullVpn : RoutingMode.RegionalDirect, region);
+        state.MarkRoutingAsked();
     }
 
     /// <summary>Открыть страницу по тегу: "home", "locations", "account", "settings".</summary>
