@@ -67,7 +67,6 @@ public static class Updater
             text.Text = L.Installing;
             progress.IsIndeterminate = true;
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, Verb = "runas" });
-            dialog.Hide();
             App.Current.ExitApp();
             return;
         }
