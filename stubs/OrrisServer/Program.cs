@@ -46,20 +46,20 @@ public static class StubApp
         });
         app.UseRouting();
 
-        IResult Ok(object? data = null)
+        // The reply's own fields plus "success" (and, on failure, "error_code" and "message").
+        IResult Reply(int status, object? data, string? code = null, string? message = null)
         {
             var o = data is null ? new JsonObject() : JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(data))!.AsObject();
-            o["success"] = true;
-            return Results.Text(o.ToJsonString(), "application/json");
-        }
-        IResult Fail(int status, string code, string message, object? extra = null)
-        {
-            var o = extra is null ? new JsonObject() : JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(extra))!.AsObject();
-            o["success"] = false;
-            o["error_code"] = code;
-            o["message"] = message;
+            o["success"] = code is null;
+            if (code is not null)
+            {
+                o["error_code"] = code;
+                o["message"] = message;
+            }
             return Results.Text(o.ToJsonString(), "application/json", statusCode: status);
         }
+        IResult Ok(object? data = null) => Reply(200, data);
+        IResult Fail(int status, string code, string message, object? extra = null) => Reply(status, extra, code, message);
         async Task<JsonObject> Body(HttpRequest r)
         {
             try { return JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync()) as JsonObject ?? []; }
@@ -324,7 +324,7 @@ public static class StubApp
                 var promo = store.Promos.FirstOrDefault(p => p.Code.Equals(Str(b, "code")?.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (promo is null) return Fail(404, "PROMO_NOT_FOUND", "Промокод не найден");
                 if (!a.UsedPromos.Add(promo.Code)) return Fail(409, "PROMO_USED", "Промокод уже использован");
-                if (promo.Days > 0) a.Expires = (a.Active ? a.Expires!.Value : DateTimeOffset.UtcNow).AddDays(promo.Days);
+                if (promo.Days > 0) a.Extend(promo.Days);
                 a.Balance["RUB"] = a.Balance.GetValueOrDefault("RUB") + promo.BalanceRub;
                 a.Balance["USD"] = a.Balance.GetValueOrDefault("USD") + promo.BalanceUsd;
                 return Ok(new { days_granted = promo.Days, subscription_expires_at = a.Expires });
@@ -382,7 +382,7 @@ public static class StubApp
                 {
                     // Nothing is due: the balance pays the whole plan.
                     a.Balance[currency] = balance - due;
-                    a.Expires = (a.Active ? a.Expires!.Value : DateTimeOffset.UtcNow).AddDays(plan.Days);
+                    a.Extend(plan.Days);
                     return Ok(new { free = true });
                 }
                 var order = new Order(Store.Random(12), a, plan, currency, price.Price, amount);
@@ -412,7 +412,7 @@ public static class StubApp
             var a = o.Account;
             a.Balance[o.Currency] = Math.Max(0, a.Balance.GetValueOrDefault(o.Currency) - (o.Original - o.Amount));
             a.Paid = true;
-            a.Expires = (a.Active ? a.Expires!.Value : DateTimeOffset.UtcNow).AddDays(o.Plan.Days);
+            a.Extend(o.Plan.Days);
             return Results.Ok();
         }));
 

@@ -46,6 +46,9 @@ public sealed class Account
     public HashSet<string> UsedPromos { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public bool Active => Expires is { } e && e > DateTimeOffset.UtcNow;
+
+    /// <summary>Adds days to an active subscription, or starts one from now.</summary>
+    public void Extend(int days) => Expires = (Active ? Expires!.Value : DateTimeOffset.UtcNow).AddDays(days);
 }
 
 /// <summary>A sign-in code waiting for its approval (device page, Telegram bot).</summary>
