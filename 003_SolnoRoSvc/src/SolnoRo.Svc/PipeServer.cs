@@ -3,6 +3,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SolnoRo.Core.Platform;
@@ -156,12 +157,34 @@ public sealed class PipeServer : BackgroundService
     private string Start(JsonElement root)
     {
         var config = root.GetProperty("config").GetString() ?? "";
-        using (JsonDocument.Parse(config)) { } // validate
+        var cfg = JsonNode.Parse(config); // validate
+        KeepFilesInRunDir(cfg);
         var path = Path.Combine(_runDir, "xray.json");
-        File.WriteAllText(path, config, new UTF8Encoding(false));
+        File.WriteAllText(path, cfg?.ToJsonString() ?? config, new UTF8Encoding(false));
         _xray.Start(path);
         _log.LogInformation("Started xray pid {Pid}", _xray.Pid);
         return Ok(new { pid = _xray.Pid });
+    }
+
+    /// <summary>
+    /// The core runs as SYSTEM: the files its config has it write (the logs, a TLS key log) are
+    /// kept in the run folder.
+    /// </summary>
+    private void KeepFilesInRunDir(JsonNode? cfg)
+    {
+        if (cfg is not JsonObject obj) return;
+        if (obj["log"] is JsonObject log)
+            foreach (var key in new[] { "access", "error" }) KeepInRunDir(log, key);
+        foreach (var list in new[] { "inbounds", "outbounds" })
+            foreach (var bound in (obj[list] as JsonArray)?.OfType<JsonObject>() ?? [])
+                if (bound["streamSettings"]?["tlsSettings"] is JsonObject tls) KeepInRunDir(tls, "masterKeyLog");
+    }
+
+    private void KeepInRunDir(JsonObject node, string key)
+    {
+        // "" (the console) and "none" (no log) name no file
+        if (node[key] is JsonValue v && v.TryGetValue<string>(out var file) && file is not ("" or "none"))
+            node[key] = Path.Combine(_runDir, Path.GetFileName(file));
     }
 
     private string Stop()
