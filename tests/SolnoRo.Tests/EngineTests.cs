@@ -83,6 +83,25 @@ public class EngineTests(VpnLab lab)
     }
 
     [Fact]
+    public async Task A_network_change_reconnects_once_and_leaves_one_watchdog()
+    {
+        var item = Catalog(new ServerDef($"{Subs.De} Германия · Vision", "127.0.0.1", lab.VisionPort)).Items[0];
+        await using var engine = Engine();
+        engine.WatchInterval = TimeSpan.FromMilliseconds(20);
+        engine.NetworkDebounce = TimeSpan.FromMilliseconds(50);
+
+        await engine.ConnectAsync(item, Proxy, default);
+        var pid = (await _cores.GetStatusAsync(default)).Pid!.Value;
+        engine.NotifyNetworkChanged();
+        await WaitFor(engine, st => st.Status == VpnStatus.Connected && _cores.GetStatusAsync(default).Result.Pid != pid);
+        await Task.Delay(3000);
+        // The old watchdog must not take the restart for a core death and tear the new tunnel down.
+        Assert.Equal(VpnStatus.Connected, engine.State.Status);
+        Assert.DoesNotContain(engine.Log.Snapshot(), l => l.Contains("core exited"));
+        Assert.Equal(2, engine.Log.Snapshot().Count(l => l.Contains("connected via")));
+    }
+
+    [Fact]
     public async Task Fastest_connects_to_the_fastest_answering_location_else_to_Auto()
     {
         static PingFunc TcpConnect() => async (host, port, ct) =>

@@ -24,6 +24,8 @@ public sealed class VpnEngine : IAsyncDisposable
     private ConnectOptions _options = new();
     private CancellationTokenSource? _sessionCts;
     private Task? _watchdog;
+    // The running watchdog's own token, so a network restart can stop it and start a fresh one.
+    private CancellationTokenSource? _watchCts;
     private EngineState _state = new(VpnStatus.Disconnected, null, null, null, null, null, null);
 
     private DateTime _lastNetworkChange = DateTime.MinValue;
@@ -412,8 +414,9 @@ public sealed class VpnEngine : IAsyncDisposable
             }
 
             _log.Add($"  connected via {variant.ProtocolLabel} ({Elapsed(started)})");
-            var sessionToken = _sessionCts!.Token;
-            _watchdog = Task.Run(() => WatchAsync(item, socks, sessionToken));
+            _watchCts = CancellationTokenSource.CreateLinkedTokenSource(_sessionCts!.Token);
+            var watchToken = _watchCts.Token;
+            _watchdog = Task.Run(() => WatchAsync(item, socks, watchToken));
             return null;
         }
 
@@ -679,6 +682,8 @@ public sealed class VpnEngine : IAsyncDisposable
                 _log.Add("network changed, restarting core");
                 // Failures seen on the old network say nothing about the new one.
                 _deadProtocols.Clear();
+                // The reconnect starts its own watchdog; the old one must not take the restart for a core death.
+                _watchCts?.Cancel();
                 await ReconnectAsync(item, cts.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) { }
