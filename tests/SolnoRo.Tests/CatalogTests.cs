@@ -74,12 +74,12 @@ public class CatalogTests
         Assert.Equal(["Франкфурт", "Нюрнберг"], groups[0].Cities);
 
         var byCountry = LocationGrouping.Search(groups, "germany");
-        Assert.Equal(["de"], byCountry.Cities.Select(g => g.Code));
+        Assert.Equal(["de"], byCountry.Countries.Select(g => g.Code));
         Assert.Empty(byCountry.Servers);
         var byCity = LocationGrouping.Search(groups, "helsinki");
-        Assert.Empty(byCity.Cities);
+        Assert.Empty(byCity.Countries);
         Assert.Equal(["Хельсинки"], byCity.Servers.Select(i => i.Name));
-        Assert.Equal(groups, LocationGrouping.Search(groups, "  ").Cities);
+        Assert.Equal(groups, LocationGrouping.Search(groups, "  ").Countries);
 
         var lte = LocationGrouping.LteByCountry(catalog.Items);
         Assert.Equal([1, 3], lte.Single().Items.Select(i => i.LteMethod));

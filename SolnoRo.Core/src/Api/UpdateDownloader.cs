@@ -28,7 +28,7 @@ public sealed class UpdateDownloader
     public static IReadOnlyList<string> Candidates(string url)
     {
         var list = new List<string> { url };
-        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Host == "appapi.service.example")
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Host == new Uri(OrrisApi.BaseUrl).Host)
             list.Add(new UriBuilder(uri) { Host = new Uri(OrrisApi.FallbackUrl).Host, Port = -1 }.Uri.ToString());
         return list;
     }

@@ -53,11 +53,11 @@ public static class FastestPicker
         {
             // Rows in the pool by name or by host; when the pool has names and some rows match
             // them, only those name matches count.
-            var byPoolName = locations
+            var inPool = locations
                 .Where(l => InPoolByName(pool, l) || l.Variants.Any(v => pool.Hosts.Contains(v.Host)))
                 .ToList();
-            var contested = byPoolName.Where(l => InPoolByName(pool, l)).ToList();
-            var strict = pool.Keys.Count > 0 && contested.Count > 0 ? contested : byPoolName;
+            var byName = inPool.Where(l => InPoolByName(pool, l)).ToList();
+            var strict = pool.Keys.Count > 0 && byName.Count > 0 ? byName : inPool;
 
             if (strict.Count > 0)
                 return strict;

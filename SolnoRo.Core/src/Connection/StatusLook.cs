@@ -47,7 +47,7 @@ public static class StatusLook
     {
         VpnStatus.Connected => TrayGlyph.Protected,
         VpnStatus.Failed    => TrayGlyph.Error,
-        _ when IsBusy(s)    => (TrayGlyph)(tick % 2 == 0 ? 0 : 1),
+        _ when IsBusy(s)    => tick % 2 == 0 ? TrayGlyph.Disconnected : TrayGlyph.Protected,
         _                   => TrayGlyph.Disconnected,
     };
 

@@ -179,10 +179,10 @@ public sealed class VpnEngine : IAsyncDisposable
             _fastest = null;
             _autoLte = item.Kind == ServerKind.AutoLte ? item : null;
             _sessionCts = new CancellationTokenSource();
-            using var _ = CancellationTokenSource.CreateLinkedTokenSource(ct, _sessionCts.Token);
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, _sessionCts.Token);
             string? error = item.Kind == ServerKind.AutoLte
-                ? await EstablishAutoLteAsync(item, null, VpnStatus.Connecting, _.Token).ConfigureAwait(false)
-                : await EstablishAsync(item, VpnStatus.Connecting, _.Token).ConfigureAwait(false);
+                ? await EstablishAutoLteAsync(item, null, VpnStatus.Connecting, linked.Token).ConfigureAwait(false)
+                : await EstablishAsync(item, VpnStatus.Connecting, linked.Token).ConfigureAwait(false);
             if (error != null)
             {
                 Fail(item, error);
@@ -217,8 +217,8 @@ public sealed class VpnEngine : IAsyncDisposable
             _options = options;
             _fastest = new FastestSession(auto, rank, autoLte);
             _sessionCts = new CancellationTokenSource();
-            using var _ = CancellationTokenSource.CreateLinkedTokenSource(ct, _sessionCts.Token);
-            var error = await EstablishFastestAsync(_fastest, null, VpnStatus.Connecting, _.Token)
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, _sessionCts.Token);
+            var error = await EstablishFastestAsync(_fastest, null, VpnStatus.Connecting, linked.Token)
                 .ConfigureAwait(false);
             if (error != null) Fail(auto, error);
         }
@@ -376,8 +376,7 @@ public sealed class VpnEngine : IAsyncDisposable
             if (EffectiveMode != ProxyMode.Tun)
                 _proxy.Enable("127.0.0.1", http, socks);
             _log.Add($"  core up via {variant.ProtocolLabel} ({Elapsed(started)})");
-            var since = DateTimeOffset.UtcNow;
-            Set(new EngineState(VpnStatus.Connected, item, variant, null, since, socks, http));
+            Set(new EngineState(VpnStatus.Connected, item, variant, null, DateTimeOffset.UtcNow, socks, http));
 
             string? verifyError;
             try { verifyError = await VerifyAsync(socks, ct).ConfigureAwait(false); }
@@ -425,7 +424,7 @@ public sealed class VpnEngine : IAsyncDisposable
 
     /// <summary>
     /// Wait up to <see cref="TunReadyTimeout"/> for the adapter: <see cref="TunAdapter.Evaluate"/>
-    /// says Pass once the core log proves the creation; a stopped core fails at once.
+    /// says Ready once the core log proves the creation; a stopped core fails at once.
     /// </summary>
     private async Task<string?> WaitTunReadyAsync(CancellationToken ct)
     {
@@ -466,8 +465,8 @@ public sealed class VpnEngine : IAsyncDisposable
             // In TUN mode the server hosts are resolved to IPv4 up front and handed to the config.
             IReadOnlyDictionary<string, string>? hostMap = null;
             if (tun) hostMap = await ResolveHostsAsync(variant.ConfigJson, ct).ConfigureAwait(false);
-            var name = tun ? TunAdapter.PickName("SolnoRo", AdapterExists) : "SolnoRo";
-            if (tun && name != "SolnoRo") _log.Add("  previous adapter still present, using " + name);
+            var name = tun ? TunAdapter.PickName(XrayConfig.TunName, AdapterExists) : XrayConfig.TunName;
+            if (tun && name != XrayConfig.TunName) _log.Add("  previous adapter still present, using " + name);
             config = XrayConfig.Prepare(variant.ConfigJson, socks, http, tun, hostMap, "warning", routing, name);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

@@ -64,7 +64,7 @@ public sealed class CoreProcess
             var p = new System.Diagnostics.Process { StartInfo = psi, EnableRaisingEvents = true };
             p.OutputDataReceived += (_, e) => Append(e.Data);
             p.ErrorDataReceived += (_, e) => Append(e.Data);
-            p.Exited += (_, _2) => { try { ExitCode = p.ExitCode; } catch { } };
+            p.Exited += (_, _) => { try { ExitCode = p.ExitCode; } catch { } };
             p.Start();
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();

@@ -7,16 +7,16 @@ public sealed class CountryGroup
 {
     public required string Key { get; init; }
     public required string Code { get; init; }
-    public required System.Collections.Generic.IReadOnlyList<ServerItem> Items { get; init; }
+    public required IReadOnlyList<ServerItem> Items { get; init; }
 
     /// <summary>The server names under the country, deduplicated, order preserved.</summary>
-    public System.Collections.Generic.IReadOnlyList<string> Cities =>
-        Items.Select(i => i.Name).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
+    public IReadOnlyList<string> Cities =>
+        Items.Select(i => i.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
     public ServerItem? Single => Items.Count == 1 ? Items[0] : null;
 
     /// <summary>The distinct LTE method numbers inside the country, ascending.</summary>
-    public System.Collections.Generic.IReadOnlyList<int> Methods =>
+    public IReadOnlyList<int> Methods =>
         Items.Select(i => i.LteMethod).OfType<int>().Distinct().OrderBy(m => m).ToList();
 
     public bool Contains(string itemId) => Items.Any(i => i.Id == itemId);
@@ -29,18 +29,18 @@ public static class LocationGrouping
 {
     /// <summary>Country groups in catalog order, each carrying its members in catalog order.</summary>
     /// <param name="prefix">Prepended to the country code to form each group's key.</param>
-    public static System.Collections.Generic.IReadOnlyList<CountryGroup> ByCountry(
-        System.Collections.Generic.IEnumerable<ServerItem> ordered, string prefix = "loc:")
+    public static IReadOnlyList<CountryGroup> ByCountry(
+        IEnumerable<ServerItem> ordered, string prefix = "loc:")
     {
-        var order = new System.Collections.Generic.List<string>();
-        var map = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<ServerItem>>();
+        var order = new List<string>();
+        var map = new Dictionary<string, List<ServerItem>>();
         foreach (var item in ordered)
         {
             var code = (item.CountryCode ?? "").ToLowerInvariant();
             if (code.Length == 0) code = "xx";
             if (!map.TryGetValue(code, out var members))
             {
-                map[code] = members = new System.Collections.Generic.List<ServerItem>();
+                map[code] = members = new List<ServerItem>();
                 order.Add(code);
             }
             members.Add(item);
@@ -56,8 +56,8 @@ public static class LocationGrouping
     /// <summary>
     /// LTE servers grouped by country, Crimea excluded, each group ordered by method number and then by name.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<CountryGroup> LteByCountry(
-        System.Collections.Generic.IEnumerable<ServerItem> lte) =>
+    public static IReadOnlyList<CountryGroup> LteByCountry(
+        IEnumerable<ServerItem> lte) =>
         ByCountry(lte.Where(i => i.Kind == ServerKind.Lte && !i.IsCrimea), "lte:")
             .Select(g => new CountryGroup
             {
@@ -68,11 +68,11 @@ public static class LocationGrouping
             .ToList();
 
     /// <summary>The Crimea LTE server, if any.</summary>
-    public static ServerItem? Crimea(System.Collections.Generic.IEnumerable<ServerItem> items) =>
+    public static ServerItem? Crimea(IEnumerable<ServerItem> items) =>
         items.FirstOrDefault(i => i.Kind == ServerKind.Lte && i.IsCrimea);
 
     /// <summary>Lowest ping inside a group — the figure on its card.</summary>
-    public static int? BestPing(CountryGroup g, System.Collections.Generic.IReadOnlyDictionary<string, int?> pings)
+    public static int? BestPing(CountryGroup g, IReadOnlyDictionary<string, int?> pings)
     {
         int? best = null;
         foreach (var i in g.Items)
@@ -84,31 +84,31 @@ public static class LocationGrouping
     /// Searches countries and servers. A country whose code or name matches is returned whole;
     /// otherwise its servers that match are returned one by one. An empty query returns every group.
     /// </summary>
-    public static (System.Collections.Generic.IReadOnlyList<CountryGroup> Cities, System.Collections.Generic.IReadOnlyList<ServerItem> Servers) Search(
-        System.Collections.Generic.IReadOnlyList<CountryGroup> groups, string query)
+    public static (IReadOnlyList<CountryGroup> Countries, IReadOnlyList<ServerItem> Servers) Search(
+        IReadOnlyList<CountryGroup> groups, string query)
     {
         var q = query.Trim();
-        if (q.Length == 0) return (groups, System.Array.Empty<ServerItem>());
-        var cities = new System.Collections.Generic.List<CountryGroup>();
-        var servers = new System.Collections.Generic.List<ServerItem>();
+        if (q.Length == 0) return (groups, Array.Empty<ServerItem>());
+        var countries = new List<CountryGroup>();
+        var servers = new List<ServerItem>();
         foreach (var g in groups)
         {
             if (CountryNames.Matches(g.Code, q))
             {
-                cities.Add(g);
+                countries.Add(g);
             }
             else
             {
                 servers.AddRange(g.Items.Where(i => ItemMatches(i, q)));
             }
         }
-        return (cities, servers);
+        return (countries, servers);
     }
 
     public static bool ItemMatches(ServerItem i, string q) =>
-        i.Name.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-        || i.NameEn.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-        || (i.Kind == ServerKind.Lte && ("LTE".Contains(q, System.StringComparison.OrdinalIgnoreCase)
+        i.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
+        || i.NameEn.Contains(q, StringComparison.OrdinalIgnoreCase)
+        || (i.Kind == ServerKind.Lte && ("LTE".Contains(q, StringComparison.OrdinalIgnoreCase)
             || (i.LteMethod is int m && ($"способ {m}".Contains(q, StringComparison.OrdinalIgnoreCase) || $"method {m}".Contains(q, StringComparison.OrdinalIgnoreCase)))));
 
     /// <summary>Russian plural case: count of countries for the stats line.</summary>

@@ -186,26 +186,26 @@ public sealed class ServerCatalog
                 continue;
             }
 
-            var key2 = r.CountryCode + "|" + r.Name;
-            if (index.TryGetValue(key2, out var pos))
+            var locationKey = r.CountryCode + "|" + r.Name;
+            if (index.TryGetValue(locationKey, out var pos))
             {
-                var ex = items[pos];
+                var existing = items[pos];
                 // Rebuilt rather than mutated: ServerItem is immutable on every other surface, and
                 // Variants is append-only during this build loop.
                 items[pos] = new ServerItem
                 {
-                    Id = ex.Id, Kind = ex.Kind, CountryCode = ex.CountryCode,
-                    Name = ex.Name, NameEn = ex.NameEn, Note = ex.Note,
-                    Variants = ex.Variants.Append(v).ToArray(),
+                    Id = existing.Id, Kind = existing.Kind, CountryCode = existing.CountryCode,
+                    Name = existing.Name, NameEn = existing.NameEn, Note = existing.Note,
+                    Variants = existing.Variants.Append(v).ToArray(),
                 };
             }
             else
             {
                 var bypass = v.Protocol == VpnProtocol.Shadowsocks || r.CountryCode == "ru";
-                index[key2] = items.Count;
+                index[locationKey] = items.Count;
                 items.Add(new ServerItem
                 {
-                    Id = (bypass ? "spec:" : "loc:") + key2,
+                    Id = (bypass ? "spec:" : "loc:") + locationKey,
                     Kind = bypass ? ServerKind.Special : ServerKind.Location,
                     CountryCode = r.CountryCode,
                     Name = r.Name,
@@ -331,7 +331,7 @@ public sealed class ServerCatalog
     private static bool IsRegional(Rune r) => r.Value is >= 0x1F1E6 and <= 0x1F1FF;
 
     // ── translation ───────────────────────────────────────────────────────────────────
-    // The schema carries names/protocol/API only (decision #45); display strings live here.
+    // The schema carries names/protocol/API only; display strings live here.
 
     private static readonly Dictionary<string, string> CityEn = new(StringComparer.OrdinalIgnoreCase)
     {

@@ -20,7 +20,7 @@ public sealed record DirectRouting(RoutingMode Mode, string? RegionCode)
         : DirectRegion.Find(RegionCode);
 
     /// <summary>Whether a direct-routing choice applies to servers of <paramref name="kind"/>.</summary>
-    /// <returns><c>true</c> for LAN and location servers, <c>false</c> otherwise.</returns>
+    /// <returns><c>true</c> for Auto and location servers, <c>false</c> otherwise.</returns>
     public static bool AppliesTo(Subscription.ServerKind kind) =>
         kind == Subscription.ServerKind.Auto || kind == Subscription.ServerKind.Location;
 
