@@ -115,17 +115,17 @@ public sealed partial class MainWindow : Window
         titleBar.ButtonBackgroundColor = Microsoft.UI.Colors.Transparent;
         titleBar.ButtonInactiveBackgroundColor = Microsoft.UI.Colors.Transparent;
         titleBar.ButtonForegroundColor =
-            ColorUtil("FFF4F4F6");
+            ColorFromHex("FFF4F4F6");
         titleBar.ButtonInactiveForegroundColor =
-            ColorUtil("FF9A9A9E");
+            ColorFromHex("FF9A9A9E");
 
-        titleBar.ButtonHoverForegroundColor = ColorUtil("FFFFFFFF");
-        titleBar.ButtonHoverBackgroundColor = ColorUtil("FF2A2A2E");
-        titleBar.ButtonPressedForegroundColor = ColorUtil("FFFFFFFF");
-        titleBar.ButtonPressedBackgroundColor = ColorUtil("FF3A3A3F");
+        titleBar.ButtonHoverForegroundColor = ColorFromHex("FFFFFFFF");
+        titleBar.ButtonHoverBackgroundColor = ColorFromHex("FF2A2A2E");
+        titleBar.ButtonPressedForegroundColor = ColorFromHex("FFFFFFFF");
+        titleBar.ButtonPressedBackgroundColor = ColorFromHex("FF3A3A3F");
     }
 
-    private static Windows.UI.Color ColorUtil(string hex) => Windows.UI.Color.FromArgb(
+    private static Windows.UI.Color ColorFromHex(string hex) => Windows.UI.Color.FromArgb(
         System.Convert.ToByte(hex[..2], 16),
         System.Convert.ToByte(hex[2..4], 16),
         System.Convert.ToByte(hex[4..6], 16),

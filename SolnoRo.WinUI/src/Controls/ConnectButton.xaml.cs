@@ -42,13 +42,13 @@ public sealed partial class ConnectButton : UserControl
     public ConnectButton()
     {
         InitializeComponent();
-        var rim = SolnoRo.Core.Connection.StatusLook.AuraStops(1, AuraOuter, 24);
-        _auraAlpha   = [.. rim.Select(s => s.Item2)];
-        _auraOffsets = [.. rim.Select(s => s.Item1)];
+        var rim = StatusLook.AuraStops(1, AuraOuter, 24);
+        _auraAlpha   = [.. rim.Select(s => s.A)];
+        _auraOffsets = [.. rim.Select(s => s.T)];
 
-        var fill = SolnoRo.Core.Connection.StatusLook.FillStops(1, 16);
-        _fillAlpha   = [.. fill.Select(s => s.Item2)];
-        _fillOffsets = [.. fill.Select(s => s.Item1)];
+        var fill = StatusLook.FillStops(1, 16);
+        _fillAlpha   = [.. fill.Select(s => s.A)];
+        _fillOffsets = [.. fill.Select(s => s.T)];
 
         Rabbit.GlyphFill     = _rabbitBrush;
         GlowRabbit.GlyphFill = _glowBrush;
@@ -76,7 +76,7 @@ public sealed partial class ConnectButton : UserControl
 
     /// <summary>Drive every layer from the status. `busy` forces the connecting look
     /// onto an otherwise stable state — e.g. while a server swap is in flight.</summary>
-    public void SetStatus(SolnoRo.Core.Connection.VpnStatus status, bool busy = false)
+    public void SetStatus(VpnStatus status, bool busy = false)
     {
         if (status == _status && busy == _busyOverride) return;
         _status = status;
@@ -143,7 +143,7 @@ public sealed partial class ConnectButton : UserControl
             var pulse = new DoubleAnimation
             {
                 From = 1, To = 0.45,
-                Duration = new Duration(System.TimeSpan.FromSeconds(1.2)),
+                Duration = new Duration(TimeSpan.FromSeconds(1.2)),
                 AutoReverse = true,
                 RepeatBehavior = RepeatBehavior.Forever,
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }

@@ -1,3 +1,6 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using SolnoRo.Core.Connection;
 using System;
 using System.Collections.Generic;
@@ -6,7 +9,7 @@ namespace SolnoRo.WinUI.Controls;
 
 /// <summary>The SolnoRo rabbit, stencilled onto the button — four poses, each its own `Path`
 /// layer, so a pose change is a crossfade between layers.</summary>
-public sealed partial class RabbitGlyph : global::Microsoft.UI.Xaml.Controls.UserControl
+public sealed partial class RabbitGlyph : UserControl
 {
     private RabbitPose? _pose;
 
@@ -16,7 +19,7 @@ public sealed partial class RabbitGlyph : global::Microsoft.UI.Xaml.Controls.Use
     }
 
     /// <summary>One brush for every pose layer.</summary>
-    public global::Microsoft.UI.Xaml.Media.Brush? GlyphFill
+    public Brush? GlyphFill
     {
         // Read back the one the layers are actually filled with.
         get => PoseOff.Fill;
@@ -26,10 +29,10 @@ public sealed partial class RabbitGlyph : global::Microsoft.UI.Xaml.Controls.Use
         }
     }
 
-    private System.Collections.Generic.IEnumerable<global::Microsoft.UI.Xaml.Shapes.Path> Layers =>
+    private IEnumerable<Microsoft.UI.Xaml.Shapes.Path> Layers =>
         new[] { PoseOff, PoseConnecting, PoseOn, PoseError };
 
-    private global::Microsoft.UI.Xaml.Shapes.Path LayerOf(RabbitPose pose) => pose switch
+    private Microsoft.UI.Xaml.Shapes.Path LayerOf(RabbitPose pose) => pose switch
     {
         RabbitPose.Connecting => PoseConnecting,
         RabbitPose.On => PoseOn,
@@ -41,15 +44,15 @@ public sealed partial class RabbitGlyph : global::Microsoft.UI.Xaml.Controls.Use
     /// Show `pose` and hide the rest. Because the layers are cross-faded, a change of pose is a
     /// fade rather than a cut when `animate` is set.
     /// </summary>
-    public void SetPose(global::SolnoRo.Core.Connection.RabbitPose pose, bool animate)
+    public void SetPose(RabbitPose pose, bool animate)
     {
         if (_pose == pose) return;
         _pose = pose;
 
-        var duration = System.TimeSpan.FromSeconds(animate ? 0.45 : 0);
+        var duration = TimeSpan.FromSeconds(animate ? 0.45 : 0);
         foreach (var layer in Layers)
         {
-            layer.OpacityTransition = animate ? new global::Microsoft.UI.Xaml.ScalarTransition
+            layer.OpacityTransition = animate ? new ScalarTransition
             {
                 Duration = duration
             } : null;

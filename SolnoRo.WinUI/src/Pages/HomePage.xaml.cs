@@ -161,10 +161,10 @@ public sealed partial class HomePage : Page
     private void RenderServer()
     {
         var vpn = State.Vpn;
-        var late = vpn.Status is Core.Connection.VpnStatus.Connecting
+        var inSession = vpn.Status is Core.Connection.VpnStatus.Connecting
             or Core.Connection.VpnStatus.Reconnecting or Core.Connection.VpnStatus.Connected
             or Core.Connection.VpnStatus.Disconnecting;
-        if (vpn.Fastest && late) { RenderFastest(vpn); return; }
+        if (vpn.Fastest && inSession) { RenderFastest(vpn); return; }
 
         var item = vpn.Fastest ? State.Selected ?? vpn.Item : vpn.Item ?? State.Selected;
         if (item is null)
@@ -174,12 +174,12 @@ public sealed partial class HomePage : Page
             ShowIcon(null, "\uE909");
             return;
         }
-        var hasReality = item.Kind is ServerKind.Auto or ServerKind.AutoLte;
+        var isAuto = item.Kind is ServerKind.Auto or ServerKind.AutoLte;
         var sub = Format.Subtitle(item);
-        if (hasReality && late && State.AutoSpread > 1) sub = L.AutoSpreadText(State.AutoSpread);
+        if (isAuto && inSession && State.AutoSpread > 1) sub = L.AutoSpreadText(State.AutoSpread);
         ServerName.Text = Format.Name(item);
         ShowSub(sub);
-        ShowIcon(item.CountryCode, hasReality ? "\uE945" : "\uE909");
+        ShowIcon(item.CountryCode, isAuto ? "\uE945" : "\uE909");
     }
 
     private void RenderFastest(Core.Connection.EngineState vpn)

@@ -410,9 +410,7 @@ public sealed partial class AppState : ObservableObject
             foreach (var r in ranked)
             {
                 Pings[r.Item.Id] = r.Ms;
-                var id = r.Item.Id;
-                var ms = r.Ms;
-                OnUi(() => PingMeasured?.Invoke(id, ms));
+                OnUi(() => PingMeasured?.Invoke(r.Item.Id, r.Ms));
             }
             Engine.Log.Add($"fastest: {ranked.Count}/{candidates.Count} answered" +
                 string.Concat(ranked.Take(5).Select(r => $", {r.Item.Name} {r.Ms}ms")));
